@@ -137,7 +137,6 @@ namespace System.Data.SqlServerCe.Setup
         {
             try
             {
-                string path = string.Empty;
                 RegistryKey rkNETFramework = null;
                 RegistryKey rkPolicy = null;
                 
@@ -170,9 +169,7 @@ namespace System.Data.SqlServerCe.Setup
                 rkPolicy.Close();
                 rkNETFramework.Close();
 
-                path = sbPath.ToString();
-
-                return path;
+                return sbPath.ToString();
             }
             catch (NullReferenceException)
             {
